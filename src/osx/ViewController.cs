@@ -117,7 +117,7 @@ namespace WelteDex.osx
 
         public void changeDownloadButtonText(string newText)
         {
-            this.DownloadButton.StringValue = newText;
+            this.DownloadButton.Title = newText;
         }
 
         //update the overall progress here
