@@ -57,12 +57,13 @@ public class JobTests : IDisposable
 
     string WaitFor(string text, StringBuilder sink = null)
     {
-        for (int i = 0; i < 300 && !Text(sink ?? output).Contains(text); i++)
+        sink ??= output;
+        for (int i = 0; i < 300 && !Text(sink).Contains(text); i++)
         {
             Thread.Sleep(100);
         }
-        Assert.Contains(text, Text(sink ?? output));
-        return Text(sink ?? output);
+        Assert.Contains(text, Text(sink));
+        return Text(sink);
     }
 
     static string Text(StringBuilder sink) { lock (sink) return sink.ToString(); }

@@ -85,9 +85,9 @@ namespace AppKit
             app.Delegate?.DidFinishLaunching(new NSNotification());
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()?.Trim()) != null)
             {
-                var clicked = objects.Values.OfType<NSButton>().FirstOrDefault(b => b.StoryboardTitle == line.Trim());
+                var clicked = objects.Values.OfType<NSButton>().FirstOrDefault(b => b.StoryboardTitle == line);
                 if (clicked != null)
                 {
                     if (clicked.Enabled && clicked.Target != null)
@@ -95,10 +95,10 @@ namespace AppKit
                         clicked.Target.Send(clicked.Action, clicked);
                     }
                 }
-                else if (Uri.TryCreate(line.Trim(), UriKind.Absolute, out Uri url) && schemes.Contains(url.Scheme))
+                else if (Uri.TryCreate(line, UriKind.Absolute, out Uri url) && schemes.Contains(url.Scheme))
                 {
                     NSAppleEventManager.SharedAppleEventManager.Dispatch(AEEventClass.Internet, AEEventID.GetUrl,
-                        new NSAppleEventDescriptor(null, new NSAppleEventDescriptor(line.Trim())));
+                        new NSAppleEventDescriptor(null, new NSAppleEventDescriptor(line)));
                 }
             }
 
