@@ -89,27 +89,27 @@ namespace WelteDex
          
             //get the path for the file
             string downLocation = WelteDexShared.getChosenPath();
-            //check folder
-            if (!Directory.Exists(downLocation))
-            {
-                Directory.CreateDirectory(downLocation);
-            }
-            
-            // The relative path comes from server XML, so it is resolved and checked against the
-            // save folder before any folder is created.
-            string ReqFilePath = downLocation + System.IO.Path.DirectorySeparatorChar + CurrFile.RelPath;
-            if (!IsInsideFolder(downLocation, ReqFilePath))
-            {
-                WelteDexShared.uiWindow.addMessage("Error Downloading: " + CurrFile.Filename);
-                WelteDexShared.uiWindow.addMessage("Folder lies outside the download location: " + CurrFile.RelPath);
-                return false;
-            }
-            if (!Directory.Exists(ReqFilePath))
-            {
-                Directory.CreateDirectory(ReqFilePath);
-            }
-            WelteDexShared.uiWindow.addMessage("Downloading: "+CurrFile.Filename);
             try {
+                //check folder
+                if (!Directory.Exists(downLocation))
+                {
+                    Directory.CreateDirectory(downLocation);
+                }
+            
+                // The relative path comes from server XML, so it is resolved and checked against the
+                // save folder before any folder is created.
+                string ReqFilePath = downLocation + System.IO.Path.DirectorySeparatorChar + CurrFile.RelPath;
+                if (!IsInsideFolder(downLocation, ReqFilePath))
+                {
+                    WelteDexShared.uiWindow.addMessage("Error Downloading: " + CurrFile.Filename);
+                    WelteDexShared.uiWindow.addMessage("Folder lies outside the download location: " + CurrFile.RelPath);
+                    return false;
+                }
+                if (!Directory.Exists(ReqFilePath))
+                {
+                    Directory.CreateDirectory(ReqFilePath);
+                }
+                WelteDexShared.uiWindow.addMessage("Downloading: "+CurrFile.Filename);
                 var FileFinalLocation = ReqFilePath + System.IO.Path.DirectorySeparatorChar + CurrFile.Filename;
                 // The file name is checked separately, since it too could contain ".." or
                 // separators.
@@ -124,11 +124,15 @@ namespace WelteDex
                             .Handle<HttpRequestException>()
                             .WaitAndRetryAsync(MaxRetryAttempts, i => PauseBetweenFailures);
                 
-                HttpResponseMessage result = await retryPolicy.ExecuteAsync(async () =>
+                using HttpResponseMessage result = await retryPolicy.ExecuteAsync(async () =>
                 {
                    // Reading headers only lets the body stream to disk without buffering the whole
                    // file.
                    HttpResponseMessage response = await client.GetAsync(FileURL, HttpCompletionOption.ResponseHeadersRead);
+                   if (!response.IsSuccessStatusCode)
+                   {
+                       response.Dispose();
+                   }
                    response.EnsureSuccessStatusCode();
                    return response;
                 });
@@ -174,7 +178,7 @@ namespace WelteDex
                 //finalize progress bar
                 WelteDexShared.uiWindow.SetCurrFileProgress(totalRead, Filesize ?? -1);
                 WelteDexShared.uiWindow.addMessage("Completed");
-                return false;
+                return true;
 
             }
             catch (Exception RequestException)

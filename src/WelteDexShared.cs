@@ -48,6 +48,8 @@ namespace WelteDex
             if (CurrOrder != null && CurrOrder.TotalDownloads > 0) {
                 uiWindow.SetOverallProgress(0, CurrOrder.TotalDownloads);
                 uiWindow.enableDownloadButton();
+            } else {
+                uiWindow.disableDownloadButton();
             }
         }
 

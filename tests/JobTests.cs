@@ -226,12 +226,18 @@ public class JobTests : IDisposable
     [Fact]
     public void AnUnknownOrderOrABadAnswerIsLoggedAndLeavesTheButtonDisabled()
     {
-        SaveConfig(Answer(new Dictionary<string, string> { ["/xmloutput.php?q=bad"] = "<html/>" }));
+        SaveConfig(Answer(new Dictionary<string, string>
+        {
+            ["/xmloutput.php?q=bad"] = "<html/>",
+            ["/xmloutput.php?q=good"] = "<download><folder name=\"A\"><file name=\"one.jpg\"><url>f/one</url></file></folder></download>",
+        }));
         foreach (var (hash, message) in new[] { ("unknown", "Root element is missing."), ("bad", "XML improperly formatted") })
         {
-            var app = App("rtudownload:" + hash);
-            Assert.Contains("LogWindow: Could not load Order Info - " + message, WaitFor("Could not load"));
-            Assert.DoesNotContain("DownloadButton", Run(app, "Download"));
+            var app = App("rtudownload:good");
+            WaitFor("DownloadButton: enabled");
+            app.StandardInput.WriteLine("rtudownload:" + hash);
+            Assert.Contains("LogWindow: Could not load Order Info - " + message, WaitFor("DownloadButton: disabled"));
+            Assert.DoesNotContain("DOWNLOADING", Run(app, "Download"));
         }
     }
 
@@ -240,12 +246,14 @@ public class JobTests : IDisposable
     {
         SaveConfig(Answer(new Dictionary<string, string>
         {
-            ["/xmloutput.php?q=o1"] = "<download><folder name=\"..\"><file name=\"up.jpg\"><url>f/up</url></file></folder>" +
+            ["/xmloutput.php?q=o1"] = "<download><folder name=\"B\"><file name=\"b.jpg\"><url>f/ok</url></file></folder><folder name=\"..\"><file name=\"up.jpg\"><url>f/up</url></file></folder>" +
                 "<folder name=\"A\"><file name=\"..%2F..%2Fout.jpg\"><url>f/out</url></file><file name=\"gone.jpg\"><url>f/gone</url></file>" +
                 "<file name=\"ok.jpg\"><url>f/ok</url></file></folder></download>",
             ["/f/up"] = "up", ["/f/out"] = "out", ["/f/ok"] = "ok",
         }));
+        File.WriteAllText(Path.Combine(chosen, "B"), "not a folder");
         string shown = OpenAndDownload("rtudownload:o1");
+        Assert.Contains("Error Downloading: b.jpg\nLogWindow: The file '" + Path.Combine(chosen, "B") + "' already exists.\n", shown);
         Assert.Contains("Error Downloading: up.jpg\nLogWindow: Folder lies outside the download location: ..\n", shown);
         Assert.Contains("Error Downloading: ../../out.jpg\nLogWindow: File lies outside the download location: ../../out.jpg\n", shown);
         Assert.Contains("Error Downloading: gone.jpg\nLogWindow: Response status code does not indicate success: 404 (Not Found).\n", shown);
