@@ -13,7 +13,7 @@ namespace WelteDex
         public string homePath;
         public string configFolder;
         public string configFileName;
-        public string saveLocation;
+        public string configFilePath;
         public Hashtable configTable;
 
         public Config()
@@ -28,8 +28,7 @@ namespace WelteDex
             configFolder = homePath + "/.rtudownloader/";
             configFileName = "config.ini";
 
-            // Despite its name, this is the config file path, not the download folder.
-            saveLocation = configFolder + configFileName;
+            configFilePath = configFolder + configFileName;
             configTable = new Hashtable();
             // The constructor loads at once, so settings are available as soon as the object
             // exists.
@@ -41,7 +40,7 @@ namespace WelteDex
             Console.WriteLine("Saving Config...");
             try
             {
-                if (!File.Exists(saveLocation))
+                if (!File.Exists(configFilePath))
                 {
                     CreateConfigFile();
                 }
@@ -54,7 +53,7 @@ namespace WelteDex
                     // The cast assumes every value is a string, which UpdateSetting guarantees.
                     fileText = fileText + key + "=" + (string)configTable[key] + "\n";
                 }
-                File.WriteAllText(saveLocation, fileText);
+                File.WriteAllText(configFilePath, fileText);
             }
             catch (FileNotFoundException)
             {
@@ -70,11 +69,11 @@ namespace WelteDex
         {
             try
             {
-                if (File.Exists(saveLocation))
+                if (File.Exists(configFilePath))
                 {
-                    Console.WriteLine("Using configuration file: " + saveLocation);
+                    Console.WriteLine("Using configuration file: " + configFilePath);
                     Console.WriteLine("Found Config File - Loading...");
-                    using (StreamReader reader = new StreamReader(saveLocation))
+                    using (StreamReader reader = new StreamReader(configFilePath))
                     {
                         string line = string.Empty;
                         while ((line = reader.ReadLine()) != null)
@@ -149,11 +148,11 @@ namespace WelteDex
                     Console.WriteLine(e);
                 }
             }
-            if (!File.Exists(saveLocation))
+            if (!File.Exists(configFilePath))
             {
                 try
                 {
-                    File.WriteAllText(saveLocation, "");
+                    File.WriteAllText(configFilePath, "");
                 }
                 catch (Exception e)
                 {
