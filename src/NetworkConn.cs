@@ -45,8 +45,7 @@ namespace WelteDex
             try
             {
                 var response = await client.GetAsync(rawURL);
-                string responseString = await response.Content.ReadAsStringAsync();
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (HttpRequestException)
             {
@@ -142,7 +141,7 @@ namespace WelteDex
                 // bar ignores it.
                 var Filesize = result.Content.Headers.ContentLength;
 
-                long totalRead = 0l;
+                long totalRead = 0L;
                 long totalReads = 0;
 
                 using (Stream contentStream = await result.Content.ReadAsStreamAsync(),

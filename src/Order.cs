@@ -27,8 +27,7 @@ namespace WelteDex
         public Order()
         {
             OrderXML = new XmlDocument();
-            var filez = new List<OrderFile>();
-            OrderFiles = filez;
+            OrderFiles = new List<OrderFile>();
             this.TotalDownloads = 0;
         }
 

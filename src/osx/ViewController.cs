@@ -53,7 +53,7 @@ namespace WelteDex.osx
             openPanel.CanChooseFiles = false;
             openPanel.CanCreateDirectories = true;
 
-            if ((openPanel.RunModal() == 1))
+            if (openPanel.RunModal() == 1)
             {
                 // With one folder chosen, the first URL is the selection; the save below uses it
                 // without the null check.
@@ -76,10 +76,9 @@ namespace WelteDex.osx
 
         //log
         public void addMessage(string newMessage) {
-            var myString = new NSAttributedString(newMessage);
             if (string.IsNullOrEmpty(this.LogWindow.Value))
             {
-                this.LogWindow.TextStorage.SetString(myString);
+                this.LogWindow.TextStorage.SetString(new NSAttributedString(newMessage));
 
             }
             else
@@ -96,8 +95,7 @@ namespace WelteDex.osx
 
         public void setMessage(string Message)
         {
-            var myString = new NSAttributedString(Message);
-            this.LogWindow.TextStorage.SetString(myString);
+            this.LogWindow.TextStorage.SetString(new NSAttributedString(Message));
             this.LogWindowScroll.ContentView.ScrollToPoint(new CoreGraphics.CGPoint(0.0f, 0.0f));
         }
 
