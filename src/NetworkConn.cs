@@ -180,10 +180,10 @@ namespace WelteDex
                 return true;
 
             }
-            catch (Exception RequestException)
+            catch (Exception e)
             {
                 WelteDexShared.uiWindow.addMessage("Error Downloading: " + CurrFile.Filename);
-                WelteDexShared.uiWindow.addMessage(RequestException.Message);
+                WelteDexShared.uiWindow.addMessage(e.Message);
                 return false;
             }
 

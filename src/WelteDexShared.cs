@@ -31,9 +31,9 @@ namespace WelteDex
 
                 // Only the first argument that holds the marker is processed.
                 foreach (string a in args) {
-                    string CheckForHash = CleanArgs(a);
-                    if (CheckForHash != null) {
-                        CurrOrder = await Order.ProcessHashAsync(CheckForHash);
+                    string hash = CleanArgs(a);
+                    if (hash != null) {
+                        CurrOrder = await Order.ProcessHashAsync(hash);
                         PostProcessUpdateUI();
                         break;
                     }

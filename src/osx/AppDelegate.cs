@@ -26,16 +26,16 @@ namespace WelteDex.osx
             // Apple event descriptor indexes start at 1.
             for (nint i = 1; i <= evt.NumberOfItems; i++)
             {
-                NSAppleEventDescriptor tmp = evt.DescriptorAtIndex(i);
-                string str = tmp.StringValue;
-                if (!string.IsNullOrEmpty(str))
+                NSAppleEventDescriptor descriptor = evt.DescriptorAtIndex(i);
+                string link = descriptor.StringValue;
+                if (!string.IsNullOrEmpty(link))
                 {
-                    if (str.Contains("rtudownload"))
+                    if (link.Contains("rtudownload"))
                     {
                         try
                         {
                             //process the hash as an argument!
-                            WelteDexShared.args = new string[] { tmp.StringValue };
+                            WelteDexShared.args = new string[] { descriptor.StringValue };
                             // Reuses the argument path, so a link arriving while running replaces
                             // the current order.
                             WelteDexShared.uiWindow.initArgs();
