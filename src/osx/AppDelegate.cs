@@ -35,7 +35,7 @@ namespace WelteDex.osx
                         try
                         {
                             //process the hash as an argument!
-                            WelteDexShared.args = new string[] { descriptor.StringValue };
+                            WelteDexShared.args = new string[] { link };
                             // Reuses the argument path, so a link arriving while running replaces
                             // the current order.
                             WelteDexShared.uiWindow.initArgs();
